@@ -479,7 +479,7 @@ namespace FiscalPrinter
 
     private async void SettingsButton_OnClick(object sender, RoutedEventArgs e)
     {
-      await App.ShowSettingsAsync(this, null, pairing: false, fulfilMandatoryRequirements: false);
+      await App.ShowSettingsAsync(this, null, validatePrerequisites: false, openOnlyIfInvalid: false);
     }
 
     private void CopyErrorMessageToClipboard_OnClick(object sender, RoutedEventArgs e)

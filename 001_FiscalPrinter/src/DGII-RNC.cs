@@ -36,6 +36,18 @@ namespace FiscalPrinter
         public T Value { get; }
     }
 
+    public enum RequiredSessionType
+    {
+        Any,
+        Interactive,
+        Device
+    }
+
+    /// <summary>
+    /// The work that AuthenticatedWorkHelper runs with the session it has found or signed in.
+    /// </summary>
+    public delegate System.Threading.Tasks.Task<T> AuthenticatedWorkCallback<T>(CookieStore.CookieInfo cookieInfo);
+
     public class AuthenticatedWorkHelper
     {
         public static async System.Threading.Tasks.Task<AuthenticatedWorkResult<T>> TryAuthenticatedWorkAsync<T>(
@@ -421,6 +433,13 @@ namespace FiscalPrinter
                 throw new System.ComponentModel.Win32Exception(lastWin32Error);
             }
         }
+    }
+
+    public enum FiscalStampingResultKind
+    {
+        Normal,
+        Error,
+        Abnormal
     }
 
     public class FiscalStampingResult

@@ -17,6 +17,15 @@ using Newtonsoft.Json.Linq;
 namespace FiscalPrinter
 {
   /// <summary>
+  /// Lets RestructureFormattedUiElements attach a window's handler to the copies it makes of an
+  /// element; null means the element gets none.
+  /// </summary>
+  public interface IEventCloningHelper
+  {
+    T GetEventHandler<T>(DependencyObject element, string eventName) where T : Delegate;
+  }
+
+  /// <summary>
   /// Default texts are the values of the static L10NString properties, keyed by property name. An
   /// instance loads translations for one culture and is published through Current, which the static
   /// helpers and L10NString.ToString depend on.

@@ -7,6 +7,13 @@ using MahApps.Metro.IconPacks;
 
 namespace FiscalPrinter
 {
+    public enum OverlayType
+    {
+        None,
+        Image,
+        Color
+    }
+
     public class ModernIcon : Viewbox
     {
         public static readonly DependencyProperty KindProperty = DependencyProperty.Register(nameof(Kind), typeof(PackIconModernKind), typeof(ModernIcon), new PropertyMetadata(OnKindChanged));

@@ -312,7 +312,7 @@ namespace FiscalPrinter
 
         private async void SettingsButton_OnClick(object sender, RoutedEventArgs e)
         {
-            var result = await App.ShowSettingsAsync(this);
+            var result = await App.ShowSettingsAsync(this, null, validatePrerequisites: false, openOnlyIfInvalid: false);
             // A result of 0 means settings were accepted, so the operation mode text is refreshed.
             if (result == 0)
             {

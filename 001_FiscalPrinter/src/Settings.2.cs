@@ -62,7 +62,7 @@ namespace FiscalPrinter
         }
 
         public string ServiceName { get; set; } = "pridenex.online";
-        public string PELLATORPrinterName { get; set; } = "PELLATOR Solutions Fiscal Printer";
+        public string DDDPrinterName { get; set; } = "PELLATOR Solutions Fiscal Printer";
 
         private static readonly Stack<Settings> Stack = new Stack<Settings>();
 

@@ -1005,7 +1005,7 @@ namespace FiscalPrinter
                     DisableConfigWatcher();
                     try
                     {
-                        settings.SaveToFile(settings.GetKey(nameof(Settings.DeviceId)), settings.GetKey(nameof(Settings.AvailableDeviceIds)));
+                        settings.SaveToFile(new[] { settings.GetKey(nameof(Settings.DeviceId)), settings.GetKey(nameof(Settings.AvailableDeviceIds)) });
                     }
                     finally
                     {
@@ -1187,7 +1187,7 @@ namespace FiscalPrinter
         {
             string selectedPrinter = _selectedPrinter;
             var printersWindow = new PrinterSelectionWindow(selectedPrinter);
-            if (await printersWindow.ChoosePrinterAsync(this) == PrinterSelectionWindow.Result.Ok)
+            if (await printersWindow.ChoosePrinterAsync(this) == 0)
             {
                 // A null selection with Ok clears the choice. The choice is stored only on OK.
                 _selectedPrinter = printersWindow.SelectedPrinter?.Name;
@@ -1801,7 +1801,7 @@ namespace FiscalPrinter
 
         private void EnumerateDDDPrinterPortsButton_OnClick(object sender, RoutedEventArgs e)
         {
-            DebugHelpers.ShowPrinterNamesUnderMonitor("D3.PRO Printer Monitor");
+            DebugHelpers.ShowPrinterNamesUnderMonitor("TORBEVIA.PRO Printer Monitor");
         }
 
         private void EnumeratePdfcmonPrinterPortsButton_OnClick(object sender, RoutedEventArgs e)

@@ -380,33 +380,7 @@ namespace TORBEVIA.Printer
             }
             catch (Exception ex)
             {
-                // In Debug mode, an attached debugger takes priority over the log file, and the
-                // log file takes priority over stderr. Outside Debug mode, the exception is
-                // recorded only when a log file name is set.
-                if (Debug)
-                {
-                    if (Debugger.IsAttached)
-                    {
-                        Debugger.Break();
-                    }
-                    else if (ErrorLogFileName != null)
-                    {
-                        File.AppendAllText(ErrorLogFileName, "Exception: " + ex.Message + ex.StackTrace);
-                    }
-                    else
-                    {
-                        Console.Error.WriteLine(ex.Message);
-                    }
-                }
-                else
-                {
-                    if (ErrorLogFileName != null)
-                    {
-                        File.AppendAllText(ErrorLogFileName, "Exception: " + ex.Message + ex.StackTrace);
-                    }
-                }
-                
-                return -100;
+                return ReportException(ex);
             }
         }
     }

@@ -1,0 +1,151 @@
+// Stand-in for the maker's D3.Client library, which can't be had: a JSON-RPC 2.0 client over
+// HTTP with only the members that FiscalPrinter calls. It keeps the cookies that the server sets.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace D3.Client
+{
+    public class RequestTrailEventArgs : EventArgs
+    {
+        public RequestTrailEventArgs(string request)
+        {
+            Request = request;
+        }
+
+        /// <summary>The method name followed by its arguments as JSON.</summary>
+        public string Request { get; }
+    }
+
+    public class RequestProgressEventArgs : EventArgs
+    {
+        public RequestProgressEventArgs(string ambient)
+        {
+            Ambient = ambient;
+        }
+
+        public string Ambient { get; }
+    }
+
+    public class JsonRpcError
+    {
+        public int Code { get; set; }
+        public string Message { get; set; }
+        public JToken Data { get; set; }
+    }
+
+    public class JsonRpcException : Exception
+    {
+        public JsonRpcException(JsonRpcError error)
+            : base(error.Message)
+        {
+            Error = error;
+        }
+
+        public JsonRpcError Error { get; }
+    }
+
+    public class JsonRpcClient
+    {
+        /// <summary>The response header that carries the server's ambient.</summary>
+        public const string AmbientHeader = "X-Server-Ambient";
+
+        public static bool LogOutgoingRequestsToDebugConsole { get; set; }
+
+        public static event EventHandler<RequestTrailEventArgs> OnOutgoingRequest;
+
+        public static event EventHandler<RequestProgressEventArgs> OnRequestProgress;
+
+        private readonly Uri _url;
+        private readonly CookieContainer _cookies = new CookieContainer();
+        private int _nextId;
+
+        public JsonRpcClient(string url)
+        {
+            _url = new Uri(url);
+        }
+
+        /// <summary>
+        /// Gets a cookie that the server set (null when there is none or it has expired), or sets
+        /// one for this client's URL.
+        /// </summary>
+        public Cookie this[string name]
+        {
+            get
+            {
+                var cookie = _cookies.GetCookies(_url)[name];
+                return cookie == null || cookie.Expired ? null : cookie;
+            }
+            set
+            {
+                _cookies.Add(_url, new Cookie(name, value.Value, "/", _url.Host) { Expires = value.Expires });
+            }
+        }
+
+        public JToken CallSingle(string method, Dictionary<string, object> args)
+        {
+            var arguments = JsonConvert.SerializeObject(args);
+            var trail = method + " " + arguments;
+            if (LogOutgoingRequestsToDebugConsole)
+                Debug.WriteLine(trail);
+            OnOutgoingRequest?.Invoke(this, new RequestTrailEventArgs(trail));
+
+            var body = new JObject
+            {
+                ["jsonrpc"] = "2.0",
+                ["method"] = method,
+                ["params"] = JToken.Parse(arguments),
+                ["id"] = ++_nextId
+            };
+            var request = (HttpWebRequest)WebRequest.Create(_url);
+            request.Method = "POST";
+            request.ContentType = "application/json";
+            request.CookieContainer = _cookies;
+            var bytes = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
+            using (var stream = request.GetRequestStream())
+                stream.Write(bytes, 0, bytes.Length);
+
+            JObject response;
+            using (var webResponse = (HttpWebResponse)request.GetResponse())
+            using (var reader = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8))
+            {
+                var ambient = webResponse.Headers[AmbientHeader];
+                if (!string.IsNullOrEmpty(ambient))
+                    OnRequestProgress?.Invoke(this, new RequestProgressEventArgs(ambient));
+                response = JObject.Parse(reader.ReadToEnd());
+            }
+
+            if (response["error"] is JObject error)
+            {
+                throw new JsonRpcException(new JsonRpcError
+                {
+                    Code = (int?)error["code"] ?? 0,
+                    Message = (string)error["message"],
+                    Data = error["data"]
+                });
+            }
+            return response["result"];
+        }
+    }
+
+    public static class Auth
+    {
+        /// <summary>
+        /// Proves knowledge of the password without sending it: HMAC-SHA256 keyed by the password
+        /// over the lower-cased username and the server's challenge, as hex.
+        /// </summary>
+        public static string ComputeProof(string username, string password, string challenge)
+        {
+            using (var hmac = new System.Security.Cryptography.HMACSHA256(Encoding.UTF8.GetBytes(password ?? string.Empty)))
+            {
+                var hash = hmac.ComputeHash(Encoding.UTF8.GetBytes((username ?? string.Empty).ToLowerInvariant() + ":" + challenge));
+                return BitConverter.ToString(hash).Replace("-", string.Empty).ToLowerInvariant();
+            }
+        }
+    }
+}
