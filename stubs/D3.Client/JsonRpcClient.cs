@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
@@ -62,7 +63,7 @@ namespace D3.Client
         public static event EventHandler<RequestProgressEventArgs> OnRequestProgress;
 
         private readonly Uri _url;
-        private readonly CookieContainer _cookies = new CookieContainer();
+        private readonly Dictionary<string, Cookie> _cookies = new Dictionary<string, Cookie>();
         private int _nextId;
 
         public JsonRpcClient(string url)
@@ -78,13 +79,31 @@ namespace D3.Client
         {
             get
             {
-                var cookie = _cookies.GetCookies(_url)[name];
-                return cookie == null || cookie.Expired ? null : cookie;
+                lock (_cookies)
+                    return _cookies.TryGetValue(name, out var cookie) && !cookie.Expired ? cookie : null;
             }
             set
             {
-                _cookies.Add(_url, new Cookie(name, value.Value, "/", _url.Host) { Expires = value.Expires });
+                lock (_cookies)
+                    _cookies[name] = new Cookie(name, value.Value, "/", _url.Host) { Expires = value.Expires };
             }
+        }
+
+        /// <summary>
+        /// Keeps a cookie from a Set-Cookie header; a Max-Age of 0 ends the cookie.
+        /// </summary>
+        private void StoreCookie(string header)
+        {
+            var parts = header.Split(';');
+            var nameAndValue = parts[0].Split(new[] { '=' }, 2);
+            var cookie = new Cookie(nameAndValue[0].Trim(), nameAndValue.Length > 1 ? nameAndValue[1].Trim() : string.Empty, "/", _url.Host);
+            foreach (var attribute in parts.Skip(1).Select(p => p.Split(new[] { '=' }, 2)))
+            {
+                if (attribute.Length == 2 && attribute[0].Trim().Equals("max-age", StringComparison.OrdinalIgnoreCase) && int.TryParse(attribute[1].Trim(), out var seconds))
+                    cookie.Expires = DateTime.Now.AddSeconds(seconds);
+            }
+            lock (_cookies)
+                _cookies[cookie.Name] = cookie;
         }
 
         public JToken CallSingle(string method, Dictionary<string, object> args)
@@ -105,7 +124,8 @@ namespace D3.Client
             var request = (HttpWebRequest)WebRequest.Create(_url);
             request.Method = "POST";
             request.ContentType = "application/json";
-            request.CookieContainer = _cookies;
+            lock (_cookies)
+                request.Headers[HttpRequestHeader.Cookie] = string.Join("; ", _cookies.Values.Where(c => !c.Expired).Select(c => c.Name + "=" + c.Value));
             var bytes = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
             using (var stream = request.GetRequestStream())
                 stream.Write(bytes, 0, bytes.Length);
@@ -114,6 +134,8 @@ namespace D3.Client
             using (var webResponse = (HttpWebResponse)request.GetResponse())
             using (var reader = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8))
             {
+                foreach (var header in webResponse.Headers.GetValues("Set-Cookie") ?? new string[0])
+                    StoreCookie(header);
                 var ambient = webResponse.Headers[AmbientHeader];
                 if (!string.IsNullOrEmpty(ambient))
                     OnRequestProgress?.Invoke(this, new RequestProgressEventArgs(ambient));

@@ -278,7 +278,7 @@ namespace ReceiptService
                     if (session == null)
                     {
                         // The client drops the cookie, which tells it to sign in again.
-                        context.Response.AppendHeader("Set-Cookie", SessionCookieName + "=; Path=/; Expires=Thu, 01 Jan 1970 00:00:00 GMT");
+                        context.Response.AppendHeader("Set-Cookie", SessionCookieName + "=; Path=/; Max-Age=0");
                         throw new RpcError(-32001, "The session is not valid or has ended.");
                     }
                     return Execute(session, (string)args["extension"], args["args"] as JObject ?? new JObject());
@@ -329,7 +329,7 @@ namespace ReceiptService
                 _sessions[token] = session;
             var cookie = SessionCookieName + "=" + token + "; Path=/";
             if ((bool?)args["persist"] == true)
-                cookie += "; Expires=" + DateTime.UtcNow.AddDays(30).ToString("R");
+                cookie += "; Max-Age=" + 30 * 24 * 3600;
             response.AppendHeader("Set-Cookie", cookie);
             return new JObject
             {
