@@ -24,7 +24,7 @@ namespace MahApps.Metro.IconPacks
         public static readonly DependencyProperty KindProperty = DependencyProperty.Register(nameof(Kind), typeof(PackIconModernKind), typeof(PackIconModern), new PropertyMetadata(PackIconModernKind.None, OnKindChanged));
         public static readonly DependencyProperty RotationAngleProperty = DependencyProperty.Register(nameof(RotationAngle), typeof(double), typeof(PackIconModern), new PropertyMetadata(0d, OnRotationAngleChanged));
 
-        private readonly Path _path = new Path { Fill = Brushes.Black, Stretch = Stretch.Uniform };
+        private readonly Path _path = new Path { Fill = Brushes.Black, Stretch = Stretch.Uniform, RenderTransformOrigin = new Point(0.5, 0.5) };
 
         public PackIconModern()
         {
@@ -61,8 +61,7 @@ namespace MahApps.Metro.IconPacks
 
         private static void OnRotationAngleChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            ((PackIconModern)sender)._path.RenderTransform = new RotateTransform((double)e.NewValue) { CenterX = 0.5, CenterY = 0.5 };
-            ((PackIconModern)sender)._path.RenderTransformOrigin = new Point(0.5, 0.5);
+            ((PackIconModern)sender)._path.RenderTransform = new RotateTransform((double)e.NewValue);
         }
     }
 }
