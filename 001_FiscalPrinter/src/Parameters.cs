@@ -1,10 +1,12 @@
 using System;
+using System.IO;
 
 namespace FiscalPrinter
 {
     /// <summary>
     /// The command line. The virtual printer passes the spooled file as the only argument;
-    /// "--print-directly" asks to print the file without upload and stamping.
+    /// "--print-directly" asks to print the file without upload and stamping. An existing file is
+    /// kept by its full path, so that tools started in other folders find it.
     /// </summary>
     public class Parameters
     {
@@ -22,7 +24,7 @@ namespace FiscalPrinter
                 if (string.Equals(arg, PrintDirectlySwitch, StringComparison.OrdinalIgnoreCase))
                     parameters.PrintDirectly = true;
                 else if (parameters.InputFileName == null)
-                    parameters.InputFileName = arg;
+                    parameters.InputFileName = File.Exists(arg) ? Path.GetFullPath(arg) : arg;
             }
             return parameters;
         }
