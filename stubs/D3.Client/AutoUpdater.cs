@@ -9,6 +9,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace D3.Client
@@ -139,8 +140,10 @@ namespace D3.Client
                     "@echo off",
                     ":wait",
                     $"tasklist /FI \"PID eq {Process.GetCurrentProcess().Id}\" | find \"{Process.GetCurrentProcess().Id}\" >nul && (timeout /t 1 /nobreak >nul & goto wait)",
-                    $"xcopy /E /Y /Q \"{dir}\\*\" \"{Path.GetDirectoryName(exe)}\\\" >nul && rmdir /S /Q \"{dir}\"",
-                    options.RerunAfterUpdate ? $"start \"\" \"{exe}\"" : "rem",
+                    // The package is removed even when the copy fails, so the rerun starts the old
+                    // version instead of applying the same package again and again.
+                    $"xcopy /E /Y /Q \"{dir}\\*\" \"{Path.GetDirectoryName(exe)}\\\" >nul & rmdir /S /Q \"{dir}\"",
+                    options.RerunAfterUpdate ? $"start \"\" \"{exe}\"{RerunArguments()}" : "rem",
                     "del \"%~f0\""
                 });
                 var process = Process.Start(new ProcessStartInfo("cmd.exe", $"/c \"{script}\"") { UseShellExecute = false, CreateNoWindow = true });
@@ -154,6 +157,19 @@ namespace D3.Client
             {
                 return false;
             }
+        }
+
+        /// <summary>
+        /// This process's own arguments for the rerun, each quoted as Windows programs parse them,
+        /// with '%' doubled for the batch file.
+        /// </summary>
+        private static string RerunArguments()
+        {
+            return string.Concat(Environment.GetCommandLineArgs().Skip(1).Select(arg =>
+                " " + (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"', '&', '|', '<', '>', '^' }) < 0
+                    ? arg
+                    : "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"")
+                .Replace("%", "%%")));
         }
 
         public void Dispose()
