@@ -160,16 +160,21 @@ namespace D3.Client
         }
 
         /// <summary>
-        /// This process's own arguments for the rerun, each quoted as Windows programs parse them,
-        /// with '%' doubled for the batch file.
+        /// This process's own arguments for the rerun, with '%' doubled for the batch file.
         /// </summary>
         private static string RerunArguments()
         {
-            return string.Concat(Environment.GetCommandLineArgs().Skip(1).Select(arg =>
-                " " + (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"', '&', '|', '<', '>', '^' }) < 0
-                    ? arg
-                    : "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"")
-                .Replace("%", "%%")));
+            return string.Concat(Environment.GetCommandLineArgs().Skip(1).Select(arg => " " + Quote(arg).Replace("%", "%%")));
+        }
+
+        /// <summary>
+        /// The argument in quotes when it needs them, escaped as Windows programs parse it.
+        /// </summary>
+        private static string Quote(string arg)
+        {
+            if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"', '&', '|', '<', '>', '^' }) < 0)
+                return arg;
+            return "\"" + Regex.Replace(Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
 
         public void Dispose()
