@@ -366,23 +366,29 @@ namespace FiscalPrinter
                 throw new System.ComponentModel.Win32Exception(error);
 
             var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)needed);
-            if (!EnumPorts(null, 2, buffer, needed, ref needed, ref returned))
-                throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
-
-            var ports = new List<PORT_INFO_2>();
-            var ptr = buffer;
-            for (int i = 0; i < returned; ++i)
+            try
             {
-                var port = (PORT_INFO_2)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(PORT_INFO_2));
-                // Entries lacking a monitor or port name are dropped, so later name comparisons
-                // never see null.
-                if (!string.IsNullOrEmpty(port.pMonitorName) && !string.IsNullOrEmpty(port.pPortName))
-                    ports.Add(port);
-                ptr += System.Runtime.InteropServices.Marshal.SizeOf(typeof(PORT_INFO_2));
-            }
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+                if (!EnumPorts(null, 2, buffer, needed, ref needed, ref returned))
+                    throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
 
-            return ports.ToArray();
+                var ports = new List<PORT_INFO_2>();
+                var ptr = buffer;
+                for (int i = 0; i < returned; ++i)
+                {
+                    var port = (PORT_INFO_2)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(PORT_INFO_2));
+                    // Entries lacking a monitor or port name are dropped, so later name comparisons
+                    // never see null.
+                    if (!string.IsNullOrEmpty(port.pMonitorName) && !string.IsNullOrEmpty(port.pPortName))
+                        ports.Add(port);
+                    ptr += System.Runtime.InteropServices.Marshal.SizeOf(typeof(PORT_INFO_2));
+                }
+
+                return ports.ToArray();
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+            }
         }
 
         private static IList<string> GetPrinters(string portName)
@@ -412,25 +418,31 @@ namespace FiscalPrinter
             if (lastWin32Error != 122) throw new System.ComponentModel.Win32Exception(lastWin32Error); // ERROR_INSUFFICIENT_BUFFER
 
             var buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)cbNeeded);
-            if (EnumPrinters(flags, null, level, buffer, cbNeeded, ref cbNeeded, ref cbReturned))
+            try
             {
-                var printerInfo = new PRINTER_INFO_5[cbReturned];
-                var offset = buffer;
-                var type = typeof(PRINTER_INFO_5);
-                var increment = System.Runtime.InteropServices.Marshal.SizeOf(type);
-                for (int i = 0; i < cbReturned; ++i)
+                if (EnumPrinters(flags, null, level, buffer, cbNeeded, ref cbNeeded, ref cbReturned))
                 {
-                    printerInfo[i] = (PRINTER_INFO_5)System.Runtime.InteropServices.Marshal.PtrToStructure(offset, type);
-                    offset = IntPtr.Add(offset, increment);
-                }
+                    var printerInfo = new PRINTER_INFO_5[cbReturned];
+                    var offset = buffer;
+                    var type = typeof(PRINTER_INFO_5);
+                    var increment = System.Runtime.InteropServices.Marshal.SizeOf(type);
+                    for (int i = 0; i < cbReturned; ++i)
+                    {
+                        printerInfo[i] = (PRINTER_INFO_5)System.Runtime.InteropServices.Marshal.PtrToStructure(offset, type);
+                        offset = IntPtr.Add(offset, increment);
+                    }
 
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
-                return printerInfo;
+                    return printerInfo;
+                }
+                else
+                {
+                    lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                    throw new System.ComponentModel.Win32Exception(lastWin32Error);
+                }
             }
-            else
+            finally
             {
-                lastWin32Error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-                throw new System.ComponentModel.Win32Exception(lastWin32Error);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
             }
         }
     }
@@ -513,7 +525,7 @@ namespace FiscalPrinter
 
         public void LogError(Exception exception)
         {
-            LogError(exception.Message + exception.StackTrace);
+            LogError("{0}", exception.Message + exception.StackTrace);
         }
 
         private void InternalLog(string content)

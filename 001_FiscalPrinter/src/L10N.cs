@@ -122,8 +122,8 @@ namespace FiscalPrinter
       {
         if (Key != null)
         {
-          // The text found is then formatted with this value's own arguments, each translated by
-          // its key. Without translations, UiText_AppTitle becomes "ReceiptService.example -
+          // The text found is then formatted with this value's own arguments, each translated in
+          // the same way with its own arguments. Without translations, UiText_AppTitle becomes "ReceiptService.example -
           // Fiscal Printer". This requires Current to be set and every argument to carry a key.
           var formatString = Current.GetLocalizedStringByKey(Key);
           if (_args.Length == 0)
@@ -131,7 +131,7 @@ namespace FiscalPrinter
 
           var argsList = new List<object>(_args.Length);
           for (int idx = 0; idx < _args.Length; idx++)
-            argsList.Add(Current.GetLocalizedStringByKey(_args[idx].Key));
+            argsList.Add(_args[idx].TranslateByKey());
           return string.Format(formatString, argsList.ToArray());
         }
         else

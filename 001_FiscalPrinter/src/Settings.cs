@@ -40,6 +40,10 @@ namespace FiscalPrinter
                 {
                     value = new List<string>(list);
                 }
+                else if (value is Dictionary<string, object> dict)
+                {
+                    value = new Dictionary<string, object>(dict, dict.Comparer);
+                }
                 else if (value is not null && value.GetType().IsGenericType)
                 {
                     throw new Exception("Unexpected condition. Unsupported setting type.");
@@ -73,7 +77,7 @@ namespace FiscalPrinter
                     SettingAttribute attr;
                     if (prop.CanRead && prop.CanWrite && prop.GetIndexParameters().Length == 0 && (attr = prop.GetCustomAttributes(typeof(SettingAttribute), false).FirstOrDefault() as SettingAttribute) is not null)
                     {
-                        PropertiesByKey.Add(attr.Name, new SettingPropertyInfo(prop, attr));
+                        PropertiesByKey.Add(attr.Name ?? prop.Name, new SettingPropertyInfo(prop, attr));
                         KeysByPropertyName.Add(prop.Name, new SettingPropertyInfo(prop, attr));
                     }
                 }
@@ -197,7 +201,7 @@ namespace FiscalPrinter
         
         public Dictionary<string, SettingPropertyInfo> KeysByPropertyName { get; }
 
-        public string GetKey(string propertyName) => KeysByPropertyName[propertyName].Attr.Name;
+        public string GetKey(string propertyName) => KeysByPropertyName[propertyName].Attr.Name ?? KeysByPropertyName[propertyName].Prop.Name;
 
         public void SaveToFile(string writeKey)
         {

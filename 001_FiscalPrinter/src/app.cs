@@ -407,7 +407,7 @@ namespace FiscalPrinter
                 // When no size name matches, the page keeps the printer's default paper size.
                 foreach (System.Drawing.Printing.PaperSize size in printerSettings.PaperSizes)
                 {
-                    if (size.PaperName == paperName)
+                    if (string.Equals(size.PaperName, paperName, StringComparison.OrdinalIgnoreCase))
                     {
                         pageSettings.PaperSize = size;
                         break;

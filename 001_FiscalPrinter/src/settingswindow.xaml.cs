@@ -1296,12 +1296,13 @@ namespace FiscalPrinter
         private void RereadConfigurationFileButton_OnClick(object sender, RoutedEventArgs e)
         {
             // Disabling the banner also blocks its Reload button while it reloads. The banner
-            // stays visible if loading fails.
+            // stays visible if loading fails. The reread settings then take the place of the
+            // window's copy; a failed load leaves the settings stack as it was.
             ConfigurationChangedBorder.IsEnabled = false;
             try
             {
-                Settings.Pop(false);
                 Settings.Load(Settings.Current.ConfigFileName);
+                Settings.Pop(true);
                 if (_insistOnValidPrerequisites)
                 {
                     FirstInvalidPrerequisiteError = ValidatePrerequisites(false);

@@ -142,20 +142,22 @@ namespace TORBEVIA.Printer
                             }
 
                             TimeSpan timeout = TimeSpan.FromSeconds(6);
-                            // The spooler is stopped before files are copied and registry entries
-                            // are written, so files it holds open can be replaced and it reads the
-                            // new entries when it starts again. If it has not stopped within 6
-                            // seconds, WaitForStatus throws and Execute returns -100.
-                            using (ServiceController spoolerService = new ServiceController("spooler"))
-                            {
-                                if (spoolerService.CanStop)
-                                {
-                                    spoolerService.Stop();
-                                }
-                                spoolerService.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
-                            }
                             try
                             {
+                                // The spooler is stopped before files are copied and registry
+                                // entries are written, so files it holds open can be replaced and
+                                // it reads the new entries when it starts again. If it has not
+                                // stopped within 6 seconds, WaitForStatus throws and Execute
+                                // returns -100, after the finally below has started it again.
+                                using (ServiceController spoolerService = new ServiceController("spooler"))
+                                {
+                                    if (spoolerService.CanStop)
+                                    {
+                                        spoolerService.Stop();
+                                    }
+                                    spoolerService.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
+                                }
+
                                 // In Test mode, files and registry entries are left untouched, but
                                 // the spooler is still restarted and the printers are still added.
                                 if (!Test)
@@ -326,6 +328,8 @@ namespace TORBEVIA.Printer
                             {
                                 using (ServiceController spoolerService = new ServiceController("spooler"))
                                 {
+                                    // A spooler still stopping can't be started yet.
+                                    spoolerService.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                                     spoolerService.Start();
                                     spoolerService.WaitForStatus(ServiceControllerStatus.Running, timeout);
                                 }

@@ -34,11 +34,14 @@ namespace FiscalPrinter.Tests
                 var fileName = folder.File("log.txt");
                 File.WriteAllText(fileName, "old line\r\n");
 
-                new Log(fileName).LogCall(null, "Auth.IdentifyUsername {}");
+                var log = new Log(fileName);
+                log.LogCall(null, "Auth.IdentifyUsername {}");
+                log.LogError(new System.Exception("Unexpected character '{' in {\"id\": 1"));
 
                 var lines = File.ReadAllLines(fileName);
                 Assert.Equal("old line", lines[0]);
                 Assert.EndsWith("[CALL] [unknown] Auth.IdentifyUsername {}", lines[2]);
+                Assert.EndsWith("[ERROR] Unexpected character '{' in {\"id\": 1", lines[3]);
             }
         }
     }

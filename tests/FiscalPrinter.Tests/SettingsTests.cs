@@ -85,6 +85,40 @@ namespace FiscalPrinter.Tests
         }
 
         [Fact]
+        public void DictionaryAndNamelessSettingsLoadCloneAndSave()
+        {
+            using (var folder = new TestFolder())
+            {
+                System.IO.File.WriteAllText(folder.File("extra.json"), @"{ ""headers"": { ""Accept"": ""json"" }, ""printer"": "" P1 "" }");
+                var settings = new ExtraSettings(folder.File("extra.json"));
+                Assert.Equal("P1", settings.Printer);
+
+                var clone = settings.Clone();
+                clone.Headers["accept"] = "pdf";
+                clone.Printer = "P2";
+                Assert.Equal("json", settings.Headers["Accept"]);
+
+                clone.SaveToFile(clone.GetKey(nameof(ExtraSettings.Printer)));
+                Assert.Equal("P2", (string)JObject.Parse(System.IO.File.ReadAllText(folder.File("extra.json")))["Printer"]);
+            }
+        }
+
+        private class ExtraSettings : SettingsBase
+        {
+            public ExtraSettings(string configFileName) : base(configFileName, true) { }
+
+            private ExtraSettings(ExtraSettings originalToClone) : base(originalToClone) { }
+
+            public ExtraSettings Clone() => new ExtraSettings(this);
+
+            [Setting(Name = "headers")]
+            public Dictionary<string, object> Headers { get; set; }
+
+            [Setting(Trim = true)]
+            public string Printer { get; set; }
+        }
+
+        [Fact]
         public void NullForABoolKeyIsRefused()
         {
             using (var folder = new TestFolder())
