@@ -123,8 +123,9 @@ namespace FiscalPrinter
         if (Key != null)
         {
           // The text found is then formatted with this value's own arguments, each translated in
-          // the same way with its own arguments. Without translations, UiText_AppTitle becomes "ReceiptService.example -
-          // Fiscal Printer". This requires Current to be set and every argument to carry a key.
+          // the same way with its own arguments. Without translations, UiText_AppTitle becomes
+          // "ReceiptService.example - Fiscal Printer". This requires Current to be set and every
+          // argument to carry a key.
           var formatString = Current.GetLocalizedStringByKey(Key);
           if (_args.Length == 0)
             return formatString;
