@@ -1,291 +1,204 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace FiscalPrinter
 {
-    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false, Inherited = false)]
-    public class SettingAttribute : Attribute
+    public class Settings : SettingsBase
     {
-        public string Name { get; set; }
-        public bool Trim { get; set; }
-        public char[] TrimExtraChars { get; set; }
-        public char EnsureEnds { get; set; }
-        public bool Encrypted { get; set; }
-    }
-
-    public abstract class SettingsBase
-    {
-        private static readonly byte[] P = Guid.Parse("00000000-0000-0000-0000-000000000001").ToByteArray();
-        private static readonly byte[] S = Guid.Parse("00000000-0000-0000-0000-000000000002").ToByteArray();
-
-        protected SettingsBase(SettingsBase originalToClone)
+        public static void Load(string configFileName)
         {
-            ConfigFileName = originalToClone.ConfigFileName;
-            PropertiesByKey = originalToClone.PropertiesByKey;
-            KeysByPropertyName = originalToClone.KeysByPropertyName;
+            var settings = new Settings(configFileName);
 
-            foreach (var setting in PropertiesByKey)
-            {
-                PropertyInfo prop = setting.Value.Prop;
-                object value = prop.GetValue(originalToClone);
-
-                if (value is List<string> list)
-                {
-                    value = new List<string>(list);
-                }
-                else if (value is Dictionary<string, object> dict)
-                {
-                    value = new Dictionary<string, object>(dict, dict.Comparer);
-                }
-                else if (value is not null && value.GetType().IsGenericType)
-                {
-                    throw new Exception("Unexpected condition. Unsupported setting type.");
-                }
-
-                prop.SetValue(this, value);
-            }
+            Stack.Push(settings);
         }
 
-        protected SettingsBase(string configFileName, bool mustExist)
+        /// <summary>
+        /// Later edits go to the pushed copy, since Current reads the top; Pop then decides which
+        /// of the two to keep.
+        /// </summary>
+        public static void PushCopy()
         {
-            string filePath = configFileName;
-            if (!Path.IsPathRooted(filePath))
-            {
-                var executable = GetType().Assembly;
-                filePath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(executable.Location)), filePath);
-            }
-
-            if (!File.Exists(filePath) && mustExist)
-            {
-                throw new Exception("Configuration file is missing.");
-            }
-
-            ConfigFileName = filePath;
-            try
-            {
-                PropertiesByKey = new Dictionary<string, SettingPropertyInfo>(StringComparer.OrdinalIgnoreCase);
-                KeysByPropertyName = new Dictionary<string, SettingPropertyInfo>(StringComparer.OrdinalIgnoreCase);
-                foreach (PropertyInfo prop in GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
-                {
-                    SettingAttribute attr;
-                    if (prop.CanRead && prop.CanWrite && prop.GetIndexParameters().Length == 0 && (attr = prop.GetCustomAttributes(typeof(SettingAttribute), false).FirstOrDefault() as SettingAttribute) is not null)
-                    {
-                        PropertiesByKey.Add(attr.Name ?? prop.Name, new SettingPropertyInfo(prop, attr));
-                        KeysByPropertyName.Add(prop.Name, new SettingPropertyInfo(prop, attr));
-                    }
-                }
-
-                if (File.Exists(filePath))
-                {
-                    using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    using (var streamReader = new StreamReader(fileStream))
-                    using (var jsonReader = new JsonTextReader(streamReader))
-                    {
-                        var json = JObject.Load(jsonReader);
-
-                        foreach (var property in json.Properties())
-                        {
-                            if (PropertiesByKey.TryGetValue(property.Name, out var setting))
-                            {
-                                object value;
-
-                                if (setting.Prop.PropertyType.IsGenericType && typeof(IDictionary<string, object>).IsAssignableFrom(setting.Prop.PropertyType))
-                                {
-                                    value = property.Value.Type == JTokenType.Object ? new Dictionary<string, object>(property.Value.ToObject<Dictionary<string, object>>(), StringComparer.OrdinalIgnoreCase) : new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                                }
-                                else if (setting.Prop.PropertyType.IsGenericType && typeof(IList<string>).IsAssignableFrom(setting.Prop.PropertyType))
-                                {
-                                    value = property.Value.Type == JTokenType.Array ? new List<string>(property.Value.ToObject<List<string>>()) : new List<string>();
-                                }
-                                else
-                                {
-                                    value = property.Value.Value<object>();
-                                    value = Convert.ChangeType(value, setting.Prop.PropertyType);
-
-                                    if (value is string s)
-                                    {
-                                        if (setting.Attr.Encrypted)
-                                        {
-                                            if (!string.IsNullOrEmpty(s))
-                                            {
-                                                s = CryptString(s, false);
-                                            }
-                                            else
-                                            {
-                                                s = null;
-                                            }
-                                        }
-                                        else
-                                        {
-                                            if (setting.Attr.Trim)
-                                            {
-                                                s = s.Trim();
-                                            }
-                                            if (setting.Attr.TrimExtraChars is { Length: > 0 })
-                                            {
-                                                s = s.Trim(setting.Attr.TrimExtraChars).Trim();
-                                            }
-                                            if (setting.Attr.EnsureEnds is var endsWith and > '\0' && (s == string.Empty || s[s.Length - 1] != endsWith))
-                                            {
-                                                s += endsWith;
-                                            }
-                                        }
-                                        value = s;
-                                    }
-                                    else if (value is null && setting.Prop.PropertyType == typeof(string) && setting.Attr.EnsureEnds > '\0')
-                                    {
-                                        value = new string(setting.Attr.EnsureEnds, 1);
-                                    }
-                                }
-
-                                setting.Prop.SetValue(this, value);
-                            }
-                        }
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                throw new Exception("Configuration file is corrupted or contains invalid values.", ex);
-            }
+            var settings = Current.Clone();
+            Stack.Push(settings);
         }
 
-        static string CryptString(string input, bool encrypt)
+        /// <summary>
+        /// Drops the top copy; with replacePreviousWithCurrent it keeps that copy in place of the
+        /// one beneath. From [loaded, edited], true leaves [edited] and false leaves [loaded]. The
+        /// bottom entry is never popped.
+        /// </summary>
+        public static void Pop(bool replacePreviousWithCurrent)
         {
-            var rijn = new RijndaelManaged();
-            DeriveBytes pdb = new Rfc2898DeriveBytes(P, S, 80);
-            byte[] key = pdb.GetBytes(rijn.KeySize >> 3);
-            byte[] iv = pdb.GetBytes(rijn.BlockSize >> 3);
-
-            if (encrypt)
+            if (Stack.Count > 1)
             {
-                var encryptor = rijn.CreateEncryptor(key, iv);
-                using (var ms = new MemoryStream())
+                var previousSettings = Stack.Pop();
+                if (replacePreviousWithCurrent)
                 {
-                    using (var cryptoStream = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
-                    {
-                        using (var sw = new StreamWriter(cryptoStream, Encoding.UTF8))
-                        {
-                            sw.Write(input);
-                        }
-                        return Convert.ToBase64String(ms.ToArray());
-                    }
+                    Stack.Pop();
+                    Stack.Push(previousSettings);
                 }
             }
             else
             {
-                var decryptor = rijn.CreateDecryptor(key, iv);
-                using (var msDecrypt = new MemoryStream(Convert.FromBase64String(input)))
-                {
-                    using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
-                    {
-                        using (var sr = new StreamReader(csDecrypt, Encoding.UTF8))
-                        {
-                            return sr.ReadToEnd();
-                        }
-                    }
-                }
+                throw new Exception("Invalid operation. Cannot pop the only settings object from stack.");
             }
         }
 
-        public string ConfigFileName { get; }
-
-        public Dictionary<string, SettingPropertyInfo> PropertiesByKey { get; }
-        
-        public Dictionary<string, SettingPropertyInfo> KeysByPropertyName { get; }
-
-        public string GetKey(string propertyName) => KeysByPropertyName[propertyName].Attr.Name ?? KeysByPropertyName[propertyName].Prop.Name;
-
-        public void SaveToFile(string writeKey)
+        /// <summary>
+        /// Peek throws on an empty stack, so Load must run before this is read.
+        /// </summary>
+        public static Settings Current
         {
-            SaveToFile(new[] {writeKey});
+            get
+            {
+                return Stack.Peek();
+            }
         }
 
-        public void SaveToFile(string[] writeOnlyKeys)
+        private Settings Clone()
         {
-            SaveToFile(() => writeOnlyKeys);
+            return new Settings(this);
         }
 
-        public void SaveToFile(Func<IEnumerable<string>> writeOnlyKeys)
+        public string ServiceName { get; set; } = "pridenex.online";
+        public string DDDPrinterName { get; set; } = "PELLATOR Solutions Fiscal Printer";
+
+        private static readonly Stack<Settings> Stack = new Stack<Settings>();
+
+        private Settings(Settings originalToClone)
+            : base(originalToClone)
         {
-            if (ConfigFileName is null)
+        }
+
+        private Settings(string configFileName)
+            : base(configFileName, false)
+        {
+            // Empty, "demo" and "development" in any case all become "auto".
+            if (string.IsNullOrEmpty(this.DeviceOperationMode) || string.Equals(this.DeviceOperationMode, "demo", StringComparison.OrdinalIgnoreCase) || string.Equals(this.DeviceOperationMode, "development", StringComparison.OrdinalIgnoreCase))
             {
-                throw new Exception("Unable to save configuration. File name is not assigned.");
+                this.DeviceOperationMode = "auto";
             }
 
-            JObject json;
-
-            if (File.Exists(ConfigFileName))
+            if ((this.AvailableDeviceIds != null) && (this.AvailableDeviceIds.Count > 0))
             {
-                using (var reader = new StreamReader(ConfigFileName))
-                using (var jsonReader = new JsonTextReader(reader))
+                // Blank entries are dropped and the rest trimmed; duplicates are kept.
+                this.AvailableDeviceIds = new List<string>(this.AvailableDeviceIds.Where(id => !string.IsNullOrWhiteSpace(id)).Select(id => id.Trim()));
+
+                // The first listed id is used only when no DeviceId was stored.
+                if ((this.AvailableDeviceIds.Count > 0) && string.IsNullOrEmpty(this.DeviceId))
                 {
-                    json = JObject.Load(jsonReader, new JsonLoadSettings
-                    {
-                        CommentHandling = CommentHandling.Load,
-                        DuplicatePropertyNameHandling = DuplicatePropertyNameHandling.Ignore
-                    });
-                }
-            }
-            else
-            {
-                json = new JObject();
-            }
-
-            if (writeOnlyKeys is not null)
-            {
-                foreach (string key in writeOnlyKeys())
-                {
-                    if (PropertiesByKey.TryGetValue(key, out var setting))
-                    {
-                        var value = setting.Prop.GetValue(this);
-
-                        if (setting.Attr.Encrypted && value is string str)
-                        {
-                            value = CryptString(str, true);
-                        }
-
-                        json[setting.Attr.Name ?? setting.Prop.Name] = value is not null ? JToken.FromObject(value) : null;
-                    }
-                }
-            }
-            else
-            {
-                foreach (var kvp in KeysByPropertyName)
-                {
-                    var setting = kvp.Value;
-                    var value = setting.Prop.GetValue(this);
-
-                    if (setting.Attr.Encrypted && value is string str)
-                    {
-                        value = CryptString(str, true);
-                    }
-
-                    json[setting.Attr.Name ?? setting.Prop.Name] = value is not null ? JToken.FromObject(value) : null;
+                    this.DeviceId = this.AvailableDeviceIds[0];
                 }
             }
 
-            File.WriteAllText(ConfigFileName, json.ToString());
-        }
-
-        public readonly struct SettingPropertyInfo
-        {
-            public SettingPropertyInfo(PropertyInfo prop, SettingAttribute attr)
+            // A set DeviceId missing from the list (compared ignoring case) is appended, creating
+            // the list if needed, so a non-empty DeviceId is always listed after loading.
+            if (!string.IsNullOrEmpty(this.DeviceId) && ((this.AvailableDeviceIds == null) || (this.AvailableDeviceIds.FindIndex(id => string.Equals(id, this.DeviceId, StringComparison.OrdinalIgnoreCase)) == -1)))
             {
-                Prop = prop;
-                Attr = attr;
+                if (this.AvailableDeviceIds == null)
+                {
+                    this.AvailableDeviceIds = new List<string>();
+                }
+
+                this.AvailableDeviceIds.Add(this.DeviceId);
             }
 
-            public PropertyInfo Prop { get; }
+            // Zero or negative intervals fall back to 24 hours.
+            if (this.UpdateCheckIntervalHours <= 0)
+            {
+                this.UpdateCheckIntervalHours = 24;
+            }
+        }
 
-            public SettingAttribute Attr { get; }
+        [Setting(Name = "url.base", Trim = true, TrimExtraChars = new char[] { '/' })]
+        public string UrlBaseWithoutTrailingSlash { get; set; }
+
+        [Setting(Name = "auth.username", Trim = true)]
+        public string InteractiveUsername { get; set; }
+
+        [Setting(Name = "auth.encrypted-password", Trim = true, Encrypted = true)]
+        public string InteractivePassword { get; set; }
+
+        [Setting(Name = "auth.silent", Trim = true)]
+        public bool SilentInteractiveAuth { get; set; }
+
+        [Setting(Name = "auth.organization.id", Trim = true)]
+        public string OrganizationId { get; set; }
+
+        [Setting(Name = "device.id")]
+        public string DeviceId { get; set; }
+
+        [Setting(Name = "device.available-ids")]
+        public List<string> AvailableDeviceIds { get; set; }
+
+        [Setting(Name = "device.operation-mode")]
+        public string DeviceOperationMode { get; set; }
+
+        [Setting(Name = "device.link-dummy")]
+        public bool DeviceLinkDummy { get; set; }
+
+        [Setting(Name = "printer.name", Trim = true)]
+        public string PrinterName { get; set; }
+
+        [Setting(Name = "printer.use-alternative-way")]
+        public bool UseAlternativePrintingWay { get; set; }
+
+        [Setting(Name = "l10n.culture", Trim = true)]
+        public string LocalizationCulture { get; set; }
+
+        [Setting(Name = "debug-fx.enabled")]
+        public bool AreDebugFunctionsEnabled { get; set; }
+
+        [Setting(Name = "allow-multiple-devices.enabled")]
+        public bool AllowMultipleDevices { get; set; }
+
+        [Setting(Name = "auto-updates.disabled")]
+        public bool UpdatesDisabled { get; set; }
+
+        [Setting(Name = "auto-update.auto-interval-hours")]
+        public int UpdateCheckIntervalHours { get; set; }
+
+        [Setting(Name = "auto-update.last-check")]
+        public DateTime LastUpdateCheck { get; set; }
+
+        /// <summary>
+        /// Compares ignoring case and returns the first match, or -1 for an empty id or no list.
+        /// </summary>
+        public int GetIndexOfDeviceId(string deviceId)
+        {
+            if (string.IsNullOrEmpty(deviceId) || (this.AvailableDeviceIds == null))
+            {
+                return -1;
+            }
+
+            for (var idx = 0; idx < this.AvailableDeviceIds.Count; idx++)
+            {
+                if (string.Equals(deviceId, this.AvailableDeviceIds[idx], StringComparison.OrdinalIgnoreCase))
+                {
+                    return idx;
+                }
+            }
+
+            return -1;
+        }
+
+        public L10N.L10NString GetLocalizedInfoHeader()
+        {
+            var deviceId = this.DeviceId;
+            var deviceOperationMode = this.DeviceOperationMode;
+            // Without a device the test header is shown whatever the stored mode.
+            if (string.IsNullOrEmpty(deviceId))
+            {
+                deviceOperationMode = "test";
+            }
+            switch (deviceOperationMode?.Trim().ToLowerInvariant())
+            {
+                case "test": return L10N.UiText_TestOperationModeInfoHeader;
+                case "prod": return L10N.UiText_ProdOperationModeInfoHeader;
+                // Any other mode, including "auto" and null, gets the auto header.
+                default: return L10N.UiText_AutoOperationModeInfoHeader;
+            }
         }
     }
 }
