@@ -209,12 +209,12 @@ namespace FiscalPrinter
           }
 
           // pass configured locale to link
-          string farNowActiveLocaleCulture;
+          string activeCulture;
           // The culture is appended only when the link has no query string and a culture is set.
           // Links that already carry parameters are left unchanged.
-          if (string.IsNullOrEmpty(hLinkUri.Query) && (farNowActiveLocaleCulture = Settings.Current.LocalizationCulture) != null)
+          if (string.IsNullOrEmpty(hLinkUri.Query) && (activeCulture = Settings.Current.LocalizationCulture) != null)
           {
-            var queryString = "culture=" + farNowActiveLocaleCulture;
+            var queryString = "culture=" + activeCulture;
             hLinkUri = new Uri(hLinkUri.OriginalString + "?" + queryString, UriKind.Absolute);
           }
 

@@ -39,7 +39,7 @@ namespace FiscalPrinter
                     string stampedFileId = (string) result["result"];
                     string paperSizeId = (string) result["template.paper-size"];
                     
-                    Cookie sessionCookie = client["obnolix.e3.session"];
+                    Cookie sessionCookie = client[CookieStore.SessionCookieName];
                     string filename = RestClient.DownloadFileToTemp(settings.UrlBaseWithoutTrailingSlash, sessionCookie, stampedFileId);
                     if (File.Exists(filename))
                     {

@@ -297,7 +297,7 @@ namespace FiscalPrinter
                         // The "Program" value stored for the virtual printer must name this
                         // executable. An empty or missing value passes. Any mismatch is reported
                         // as a wrong association.
-                        if (!string.Equals(ck(binaryPath), ck(Path.GetFullPath(Assembly.GetExecutingAssembly().Location))))
+                        if (!string.Equals(NormalizePath(binaryPath), NormalizePath(Path.GetFullPath(Assembly.GetExecutingAssembly().Location))))
                         {
                             throw new Exception(L10N.Error_WrongDDDPrinterAssociation);
                         }
@@ -1195,7 +1195,7 @@ namespace FiscalPrinter
             }
         }
 
-        internal static string ck(string path) => Path.GetFullPath(new System.Uri(path).LocalPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).ToUpperInvariant();
+        internal static string NormalizePath(string path) => Path.GetFullPath(new System.Uri(path).LocalPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).ToUpperInvariant();
 
         /// <summary>
         /// Runs PrinterInstallUtil.exe from this executable's folder with "repair" to install or
@@ -1379,7 +1379,7 @@ namespace FiscalPrinter
                                 var wasUpdatedThisSession = await BackgroundWork.ExecuteSilentNonThrowingAsync(async () =>
                                 {
                                     var client = new JsonRpcClient(serverJsonRpcUrl);
-                                    client["obnolix.e3.session"] = cookieInfo.Cookie;
+                                    client[CookieStore.SessionCookieName] = cookieInfo.Cookie;
                                     try
                                     {
                                         JObject info = (JObject)client.CallSingle("Extension.Execute", new Dictionary<string, object>
