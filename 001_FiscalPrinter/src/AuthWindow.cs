@@ -220,8 +220,7 @@ namespace FiscalPrinter
 
           ErrorTextBlock.Inlines.Clear();
 
-          var element2 = new Run(textBeforeHyperlink);
-          ErrorTextBlock.Inlines.Add(element2);
+          ErrorTextBlock.Inlines.Add(new Run(textBeforeHyperlink));
 
           var hyperLink = new Hyperlink(new Run(linkContent))
           {
@@ -234,8 +233,7 @@ namespace FiscalPrinter
 
           ErrorTextBlock.Inlines.Add(hyperLink);
 
-          var element3 = new Run(textAfterHyperlink);
-          ErrorTextBlock.Inlines.Add(element3);
+          ErrorTextBlock.Inlines.Add(new Run(textAfterHyperlink));
         }
         catch
         {

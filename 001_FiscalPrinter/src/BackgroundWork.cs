@@ -49,8 +49,7 @@ namespace FiscalPrinter
 
             try
             {
-                var result = await workTask;
-                return result;
+                return await workTask;
             }
             finally
             {

@@ -80,9 +80,9 @@ namespace FiscalPrinter
                 {
                     var pair = await BackgroundWork.ExecuteAsync(
                         owner,
-                        (string)L10N.UiText_AuthWindowTitle,
-                        (string)L10N.UiText_PleaseWaitAMoment,
-                        (string)settings.GetLocalizedInfoHeader(),
+                        L10N.UiText_AuthWindowTitle,
+                        L10N.UiText_PleaseWaitAMoment,
+                        settings.GetLocalizedInfoHeader(),
                         () =>
                         {
                             var deviceCookieClient = new D3.Client.JsonRpcClient($"{settings.UrlBaseWithoutTrailingSlash}/json.rpc");
@@ -706,7 +706,7 @@ namespace FiscalPrinter
                     if (!string.IsNullOrEmpty(info.OrganizationTitle))
                         cookieToken["organization.title"] = info.OrganizationTitle;
                     if (info.LastRequest != null)
-                        cookieToken["last-request"] = info.LastRequest == null ? (string)null : info.LastRequest.Value.ToString(@"yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'");
+                        cookieToken["last-request"] = info.LastRequest.Value.ToString(@"yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'");
                     File.WriteAllText(fileName, cookieToken.ToString(Newtonsoft.Json.Formatting.Indented));
                 }
             }

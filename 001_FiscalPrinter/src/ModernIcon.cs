@@ -44,14 +44,12 @@ namespace FiscalPrinter
 
         static void OnOverlayTypeChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            var @this = (ModernIcon)sender;
-            @this.OverlayType = (OverlayType)e.NewValue;
+            ((ModernIcon)sender).OverlayType = (OverlayType)e.NewValue;
         }
 
         static void OnOverlayKindChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            var @this = (ModernIcon)sender;
-            @this.OverlayKind = (PackIconModernKind)e.NewValue;
+            ((ModernIcon)sender).OverlayKind = (PackIconModernKind)e.NewValue;
         }
 
         static void OnColorChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
@@ -61,8 +59,7 @@ namespace FiscalPrinter
 
         static void OnOverlayColorChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
         {
-            var @this = (ModernIcon)sender;
-            @this.OverlayColor = (Brush)e.NewValue;
+            ((ModernIcon)sender).OverlayColor = (Brush)e.NewValue;
         }
 
         public ModernIcon()

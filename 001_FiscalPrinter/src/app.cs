@@ -195,18 +195,17 @@ namespace FiscalPrinter
                     null,
                     async (cookieInfo) =>
                     {
-                        FiscalStampingResult result = await BackgroundWork.ExecuteAsync(
+                        return await BackgroundWork.ExecuteAsync(
                             null,
                             L10N.UiText_ContactingWebServiceTitle,
                             L10N.UiText_PleaseWaitAMoment,
                             infoHeader,
                             async () =>
                             {
-                                var info = default(FiscalStampingResult);
                                 cookieInfo.LastRequest = DateTime.UtcNow;
                                 var client = new JsonRpcClient(settings.UrlBaseWithoutTrailingSlash + "/json.rpc");
                                 client[cookieInfo.Cookie.Name] = cookieInfo.Cookie;
-                                info = await OptimisticFiscalStamping.ExecuteAsync(client, settings, deviceId, uploadResult.Value.Id, templateId);
+                                var info = await OptimisticFiscalStamping.ExecuteAsync(client, settings, deviceId, uploadResult.Value.Id, templateId);
                                 // If the client no longer holds the session cookie, the abnormal
                                 // result is thrown rather than returned. This makes it surface
                                 // through TryAuthenticatedWorkAsync instead of reaching the error
@@ -218,7 +217,6 @@ namespace FiscalPrinter
                                 return info;
                             }
                         );
-                        return result;
                     },
                     null,
                     RequiredSessionType.Any

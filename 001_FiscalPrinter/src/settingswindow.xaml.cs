@@ -1185,8 +1185,7 @@ namespace FiscalPrinter
 
         private async void SelectPrinterButton_OnClick(object sender, RoutedEventArgs e)
         {
-            string selectedPrinter = _selectedPrinter;
-            var printersWindow = new PrinterSelectionWindow(selectedPrinter);
+            var printersWindow = new PrinterSelectionWindow(_selectedPrinter);
             if (await printersWindow.ChoosePrinterAsync(this) == 0)
             {
                 // A null selection with Ok clears the choice. The choice is stored only on OK.
