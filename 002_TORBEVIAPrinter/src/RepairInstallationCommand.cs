@@ -66,10 +66,10 @@ namespace TORBEVIA.Printer
                             }
                         }
 
-                        string p7z = Path.GetTempFileName();
+                        string sevenZipPath = Path.GetTempFileName();
                         using (Stream sevenZipRes = Assembly.GetExecutingAssembly().GetManifestResourceStream("7za.exe"))
                         {
-                            using (FileStream outputStream = new FileStream(p7z, FileMode.Create, FileAccess.ReadWrite))
+                            using (FileStream outputStream = new FileStream(sevenZipPath, FileMode.Create, FileAccess.ReadWrite))
                             {
                                 byte[] buffer = new byte[4096];
                                 int count;
@@ -93,7 +93,7 @@ namespace TORBEVIA.Printer
                             // {1} is the folder and {0} is the archive.
                             Process unzip = Process.Start(new ProcessStartInfo
                             {
-                                FileName = p7z,
+                                FileName = sevenZipPath,
                                 Arguments = string.Format("x -y -bb0 -o\"{1}\" \"{0}\"", driverZipPath, tempPath),
                                 UseShellExecute = false,
                                 CreateNoWindow = true
@@ -248,29 +248,29 @@ namespace TORBEVIA.Printer
                                     import.WaitForExit();
                                     import.Dispose();
 
-                                    RegistryKey registryMonitorKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Monitors", true);
+                                    RegistryKey monitorsKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Print\Monitors", true);
                                     try
                                     {
-                                        RegistryKey printMonitorsKey = registryMonitorKey.OpenSubKey("TORBEVIA.PRO Printer Monitor", true);
+                                        RegistryKey monitorKey = monitorsKey.OpenSubKey(Helpers.MonitorName, true);
                                         try
                                         {
-                                            if (printMonitorsKey == null)
+                                            if (monitorKey == null)
                                             {
-                                                printMonitorsKey = registryMonitorKey.CreateSubKey("TORBEVIA.PRO Printer Monitor", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                                                monitorKey = monitorsKey.CreateSubKey(Helpers.MonitorName, RegistryKeyPermissionCheck.ReadWriteSubTree);
                                             }
 
                                             // The monitor key is created if it is absent and is
                                             // then given the same values every time, so repeating
                                             // a repair leaves it unchanged.
-                                            printMonitorsKey.SetValue("Driver", "d3printr.dll", RegistryValueKind.String);
+                                            monitorKey.SetValue("Driver", Helpers.MonitorDllName, RegistryValueKind.String);
 
-                                            RegistryKey portsKey = printMonitorsKey.OpenSubKey("Ports", true);
+                                            RegistryKey portsKey = monitorKey.OpenSubKey("Ports", true);
 
                                             try
                                             {
                                                 if (portsKey == null)
                                                 {
-                                                    portsKey = printMonitorsKey.CreateSubKey("Ports", RegistryKeyPermissionCheck.ReadWriteSubTree);
+                                                    portsKey = monitorKey.CreateSubKey("Ports", RegistryKeyPermissionCheck.ReadWriteSubTree);
                                                 }
 
                                                 string printerPath = Path.Combine(_helpers.GetTargetPathByKey("System32"), "d3printr.exe");
@@ -315,12 +315,12 @@ namespace TORBEVIA.Printer
                                         }
                                         finally
                                         {
-                                            printMonitorsKey.Close();
+                                            monitorKey.Close();
                                         }
                                     }
                                     finally
                                     {
-                                        registryMonitorKey.Close();
+                                        monitorsKey.Close();
                                     }
                                 }
                             }
@@ -368,7 +368,7 @@ namespace TORBEVIA.Printer
                         }
                         finally
                         {
-                            File.Delete(p7z);
+                            File.Delete(sevenZipPath);
                             File.Delete(driverZipPath);
                             Directory.Delete(tempPath, true);
                         }
